@@ -69,6 +69,12 @@ namespace UpdaterApp
             bool forceUpdate = false;
             if (!File.Exists(mainExePath))
                 forceUpdate = true;
+            // バージョンが同じで本体もあれば、アップデートせずに起動する
+            if (!updateExists && !forceUpdate)
+            {
+                LaunchMainExe();
+                return;
+            }
 
             if (!forceUpdate)
             {
@@ -81,7 +87,7 @@ namespace UpdaterApp
                         string pname = p.ProcessName.ToLower();
                         string path = "";
                         try { path = p.MainModule.FileName.ToLower(); } catch { }
-                        return (pname.Contains("shift") || path.Contains("shift")) && p.Id != currentId;
+                        return (pname.Contains("shift") || path.Contains("shift")) && path.StartsWith(exeDir, StringComparison.OrdinalIgnoreCase) && p.Id != currentId;
                     }
                     catch { return false; }
                 }).ToArray();
@@ -100,7 +106,7 @@ namespace UpdaterApp
                             }
                             catch { }
                         }
-                        Thread.Sleep(10000);
+                        await Task.Delay(10000);
                     }
                     else return;
                 }
@@ -160,7 +166,8 @@ namespace UpdaterApp
             };
             Process.Start(psi);
         }
-        public static async Task UpdateAsync()
+        // 本体を起動してよければ true を返す（ファイルのコピーに失敗したときは false）
+        public static async Task<bool> UpdateAsync()
         {
             const string versionUrl = "https://updates.example/Vshift-Product/version.json";
             const string zipUrl = "https://updates.example/Vshift-Product/V-Shift.zip";
@@ -215,6 +222,9 @@ namespace UpdaterApp
             bool forceUpdate = false;
             if (!File.Exists(mainExePath))
                 forceUpdate = true;
+            // バージョンが同じで本体もあれば、アップデートしない
+            if (!updateExists && !forceUpdate)
+                return true;
 
             if (!forceUpdate)
             {
@@ -227,7 +237,7 @@ namespace UpdaterApp
                         string pname = p.ProcessName.ToLower();
                         string path = "";
                         try { path = p.MainModule.FileName.ToLower(); } catch { }
-                        return (pname.Contains("shift") || path.Contains("shift")) && p.Id != currentId;
+                        return (pname.Contains("shift") || path.Contains("shift")) && path.StartsWith(exeDir, StringComparison.OrdinalIgnoreCase) && p.Id != currentId;
                     }
                     catch { return false; }
                 }).ToArray();
@@ -246,9 +256,9 @@ namespace UpdaterApp
                             }
                             catch { }
                         }
-                        Thread.Sleep(10000);
+                        await Task.Delay(10000);
                     }
-                    else return;
+                    else return true;
                 }
 
 
@@ -258,7 +268,7 @@ namespace UpdaterApp
                 if (!WaitForFileUnlock(mainExePath, 10000))
                 {
                     ShowOnUI("V-Shift.exeのロックが解除されませんでした。", "アップデートエラー", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
+                    return true;
                 }
             }
 
@@ -297,9 +307,10 @@ namespace UpdaterApp
                 {
                     string msg = $"ファイル {dest} のコピー中にエラーが発生しました。\n{ex.GetType().Name}: {ex.Message}";
                     ShowOnUI(msg, "アップデートエラー", MessageBoxButton.OK, MessageBoxImage.Error);
-                    break;
+                    return false;
                 }
             }
+            return true;
         }
         public static void LaunchMainExe()
         {
