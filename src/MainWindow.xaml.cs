@@ -1,8 +1,6 @@
 using System;
-using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
-using System.IO.Compression;
 
 namespace UpdaterApp
 {
